@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using Qiniu.IO;
-using Qiniu.RS;
 
 namespace ALROREN.Common
 {
