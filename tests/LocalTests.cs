@@ -108,8 +108,8 @@ public class JsonTests
 {
     public class Sample
     {
-        public string FirstName { get; set; }
-        public string Missing { get; set; }
+        public string? FirstName { get; set; }
+        public string? Missing { get; set; }
     }
 
     [Fact]
