@@ -66,12 +66,12 @@ namespace Qiniu.IO
                     }
                     contexts.Add(reply.Ctx);
                     sent += length;
+                    record.Contexts = contexts.ToArray();
+                    File.WriteAllText(recordFile, JsonHelper.JsonSerializer.Serialize(record));
                     if (uppHandler != null)
                     {
                         uppHandler(sent, size);
                     }
-                    record.Contexts = contexts.ToArray();
-                    File.WriteAllText(recordFile, JsonHelper.JsonSerializer.Serialize(record));
                 }
                 var key = Convert.ToBase64String(Encoding.UTF8.GetBytes(saveKey)).Replace('+', '-').Replace('/', '_');
                 var fileResult = Post(client, host + "/mkfile/" + size + "/key/" + key, new StringContent(string.Join(",", contexts)), maxTry, "Make File Error");
