@@ -40,14 +40,14 @@ namespace Qiniu.IO
             {
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "UpToken " + token);
                 long size = stream.Length;
-                var record = new UploadRecord { Size = size, Modified = File.GetLastWriteTimeUtc(localFile).Ticks, Contexts = new string[0] };
+                var record = new UploadRecord { Size = size, Modified = File.GetLastWriteTimeUtc(localFile).Ticks };
+                var contexts = new List<string>();
                 UploadRecord earlier;
                 if (File.Exists(recordFile) && JsonHelper.JsonDeserializer.Deserialize(File.ReadAllText(recordFile), out earlier)
                     && earlier != null && earlier.Size == record.Size && earlier.Modified == record.Modified && earlier.Contexts != null)
                 {
-                    record.Contexts = earlier.Contexts;
+                    contexts.AddRange(earlier.Contexts);
                 }
-                var contexts = new List<string>(record.Contexts);
                 long sent = Math.Min((long)contexts.Count * blockSize, size);
                 stream.Seek(sent, SeekOrigin.Begin);
                 var buffer = new byte[blockSize];

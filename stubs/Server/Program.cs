@@ -92,6 +92,13 @@ public static class Program
         context.Response.Close();
     }
 
+    static byte[] ReadBody(HttpListenerRequest request)
+    {
+        using var body = new MemoryStream();
+        request.InputStream.CopyTo(body);
+        return body.ToArray();
+    }
+
     static string Error(string message) => JsonSerializer.Serialize(new { error = message });
 
     static string UrlSafe(byte[] data) => Convert.ToBase64String(data).Replace('+', '-').Replace('/', '_');
@@ -124,30 +131,30 @@ public static class Program
         {
             return (401, Error("token expired"));
         }
-        using var body = new MemoryStream();
-        request.InputStream.CopyTo(body);
+        var body = ReadBody(request);
         if (path.StartsWith("/mkblk/"))
         {
             var ctx = Guid.NewGuid().ToString("N");
-            Blocks[ctx] = body.ToArray();
+            Blocks[ctx] = body;
             return (200, JsonSerializer.Serialize(new { ctx, offset = body.Length }));
         }
         // /mkfile/SIZE/key/ENCODEDKEY, with the blocks' ctx values joined by ',' as the body
         var key = Encoding.UTF8.GetString(FromUrlSafe(path.Split('/')[4]));
-        var data = new MemoryStream();
-        foreach (var ctx in Encoding.UTF8.GetString(body.ToArray()).Split(',', StringSplitOptions.RemoveEmptyEntries))
+        var joined = new MemoryStream();
+        foreach (var ctx in Encoding.UTF8.GetString(body).Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             if (!Blocks.TryGetValue(ctx, out var block))
             {
                 return (400, Error("unknown ctx " + ctx));
             }
-            data.Write(block);
+            joined.Write(block);
         }
+        var data = joined.ToArray();
         var local = Path.Combine(folder, key);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(local))!);
-        File.WriteAllBytes(local, data.ToArray());
+        File.WriteAllBytes(local, data);
         var returnBody = policy["returnBody"]!.GetValue<string>();
-        return (200, returnBody.Replace("$(key)", key).Replace("$(etag)", Etag(data.ToArray())).Replace("$(fsize)", data.Length.ToString()));
+        return (200, returnBody.Replace("$(key)", key).Replace("$(etag)", Etag(data)).Replace("$(fsize)", data.Length.ToString()));
     }
 
     /// <summary>
@@ -171,9 +178,7 @@ public static class Program
     /// </summary>
     static string Receive(HttpListenerRequest request, string path, string folder)
     {
-        using var body = new MemoryStream();
-        request.InputStream.CopyTo(body);
-        var data = body.ToArray();
+        var data = ReadBody(request);
         var marker = Encoding.UTF8.GetBytes("--" + request.ContentType!.Split("boundary=")[1]);
         var fields = new Dictionary<string, string>();
         int start = data.AsSpan().IndexOf(marker);
