@@ -179,7 +179,7 @@ namespace ALROREN.Common
                     foreach (System.Management.ManagementObject item in moc)
                     {
                         configinfo.Add(String.Format("计算机名称:{0}", item["name"].ToString()));
-                        configinfo.Add(String.Format("用户名:{0}", item["UserName"].ToString()));
+                        configinfo.Add(String.Format("用户名:{0}", item["UserName"]?.ToString()));
                         configinfo.Add(String.Format("系统:{0}", item["SystemType"].ToString()));
                         configinfo.Add(String.Format("物理内存:{0}", item["TotalPhysicalMemory"].ToString()));
                     }

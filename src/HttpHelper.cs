@@ -129,6 +129,10 @@ namespace ALROREN.Common
                         int num = 0;
                         long num2 = 0L;
                         long num3 = 0L;
+                        foreach (string file in files)
+                        {
+                            num3 += new FileInfo(file).Length;
+                        }
                         for (int i = 0; i < files.Length; i++)
                         {
                             stream.Write(byteBoundary, 0, byteBoundary.Length);
@@ -137,7 +141,6 @@ namespace ALROREN.Common
                             stream.Write(bytes2, 0, bytes2.Length);
                             using (FileStream fileStream = new FileStream(files[i], FileMode.Open, FileAccess.Read))
                             {
-                                num3 += fileStream.Length;
                                 while ((num = fileStream.Read(array, 0, array.Length)) != 0)
                                 {
                                     num2 += num;//实际已经上传的数据

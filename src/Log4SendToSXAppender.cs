@@ -36,7 +36,7 @@ namespace ALROREN.Common
                     var flag = "SXCA_Error_logs";
                     // This is Unix seconds taken 30 minutes ahead of the current time. The same t
                     // string is both sent and signed, so the two must stay identical.
-                    var t = ((int)(DateTime.Now.AddMinutes(30) - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
+                    var t = ((int)(DateTime.UtcNow.AddMinutes(30) - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
                     var url = apiurl;
                     var dict = new Dictionary<string, string>();
                     dict.Add("appid", AppId);

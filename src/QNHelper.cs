@@ -59,14 +59,17 @@ namespace ALROREN.Common
         /// <summary>
         /// 返回的json
         /// </summary>
+        [ThreadStatic]
         private static string _respJson = null;
         /// <summary>
         /// 内部全局变量 是否成功
         /// </summary>
+        [ThreadStatic]
         private static bool _isOk = false;
         /// <summary>
         /// 返回状态码
         /// </summary>
+        [ThreadStatic]
         private static int _code = 0;
         /// <summary>
         /// 上传文件
@@ -77,8 +80,8 @@ namespace ALROREN.Common
         /// <returns></returns>
         private static string UpFile(string filePath,string key,string token,string contextId="")
         {
-            // These statics hold only the outcome of the latest UpFile call, and both Submit
-            // methods read them right after calling it. Resetting them first keeps an earlier
+            // These statics hold only the outcome of the latest UpFile call on this thread, and both
+            // Submit methods read them right after calling it. Resetting them first keeps an earlier
             // success from carrying over into this call.
             _isOk = false;
             _respJson = null;

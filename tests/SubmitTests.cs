@@ -28,9 +28,9 @@ public class SubmitTests
         var completed = new List<string>();
         var errors = new List<string>();
         var progress = new List<(long, long, string)>();
-        QNHelper.UpLoadCompletedEventHandler onCompleted = (result, id) => completed.Add(result);
-        QNHelper.ErrorMsgEventHandler onError = (content, id) => errors.Add(content);
-        QNHelper.UpLoadProgressChangedEventHandler onProgress = (value, max, tips, id) => progress.Add((value, max, tips));
+        QNHelper.UpLoadCompletedEventHandler onCompleted = (result, id) => { lock (completed) completed.Add(result); };
+        QNHelper.ErrorMsgEventHandler onError = (content, id) => { lock (errors) errors.Add(content); };
+        QNHelper.UpLoadProgressChangedEventHandler onProgress = (value, max, tips, id) => { lock (progress) progress.Add((value, max, tips)); };
         QNHelper.UpLoadCompleted += onCompleted;
         QNHelper.ErrorMsg += onError;
         QNHelper.UpLoadProgressChanged += onProgress;
@@ -85,6 +85,41 @@ public class SubmitTests
         var error = Assert.Single(errors);
         Assert.Contains("Make Block Error", error);
         Assert.Contains("请检查当前网络环境", error);
+    }
+
+    [Fact]
+    public void ConcurrentSubmitsAreJudgedByTheirOwnUploads()
+    {
+        Environment.SetEnvironmentVariable("QINIU_UP_HOST", Url);
+        File.WriteAllText(Path.Combine(TestServer.Folder, "badtoken.txt"), "\"bad\"");
+        string good = Guid.NewGuid().ToString(), bad = Guid.NewGuid().ToString();
+        var key = "both/" + good + ".bin";
+        var goodUploaded = new ManualResetEventSlim();
+        var badUploaded = new ManualResetEventSlim();
+        // The bad upload runs between the good one's upload and its check.
+        QNHelper.UpLoadProgressChangedEventHandler hold = (value, max, tips, id) =>
+        {
+            if (id == bad && max == 0) goodUploaded.Wait(10000);
+            if (id == bad && tips == "正在检测上传完整性") badUploaded.Set();
+            if (id == good && tips == "正在检测上传完整性") { goodUploaded.Set(); badUploaded.Wait(10000); }
+        };
+        QNHelper.UpLoadProgressChanged += hold;
+        try
+        {
+            var (completed, errors, _) = Run(() =>
+            {
+                var badThread = new Thread(() => QNHelper.Submit(Url + "/badtoken.txt", WriteFile(100), "bad.bin", Url + "/submit", new Dictionary<string, string>(), "tests", bad));
+                badThread.Start();
+                QNHelper.Submit(Url + "/uptoken?key=" + key, WriteFile(200), key, Url + "/submit", new Dictionary<string, string>(), "tests", good);
+                badThread.Join();
+            });
+            Assert.Single(completed);
+            Assert.Contains("未获得授权", Assert.Single(errors));
+        }
+        finally
+        {
+            QNHelper.UpLoadProgressChanged -= hold;
+        }
     }
 
     [Fact]
