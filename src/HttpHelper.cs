@@ -19,18 +19,17 @@ namespace ALROREN.Common
 
         public void DownFile(string url, string downFilePath, string userAgent, string contextId = "")
         {
-            using (ContextRuntime contextend = new ContextRuntime())
+            using (ContextRuntime logcontext = new ContextRuntime())
             {
                 try
                 {
                     if (!String.IsNullOrEmpty(contextId))
                     {
-                        contextend.Id = contextId;
+                        logcontext.Id = contextId;
                     }
-                    contextend.SetValue("开始", "DownFile" + contextend.Id);
-                    contextend.SetValue("DownUrl", url);
-                    HttpWebRequest request;
-                    request = (HttpWebRequest)WebRequest.Create(url);
+                    logcontext.SetValue("开始", "DownFile" + logcontext.Id);
+                    logcontext.SetValue("DownUrl", url);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.UserAgent = userAgent;
                     request.KeepAlive = false;
                     request.Proxy = WebRequest.DefaultWebProxy;
@@ -40,18 +39,18 @@ namespace ALROREN.Common
                         {
                             using (Stream stream = new FileStream(downFilePath, FileMode.Create))
                             {
-                                long num = response.ContentLength;
-                                long num2 = 0L;
+                                long total = response.ContentLength;
+                                long received = 0L;
                                 Byte[] buffer = new Byte[1024];
-                                int num3 = responseStream.Read(buffer, 0, buffer.Length);
-                                while (num3 > 0)
+                                int read = responseStream.Read(buffer, 0, buffer.Length);
+                                while (read > 0)
                                 {
-                                    num2 += num3;
-                                    stream.Write(buffer, 0, num3);
-                                    num3 = responseStream.Read(buffer, 0, buffer.Length);
+                                    received += read;
+                                    stream.Write(buffer, 0, read);
+                                    read = responseStream.Read(buffer, 0, buffer.Length);
                                     if (DownLoadProgressChanged != null)
                                     {
-                                        DownLoadProgressChanged(num2, num, contextId);
+                                        DownLoadProgressChanged(received, total, contextId);
                                     }
                                 }
                             }
@@ -64,8 +63,8 @@ namespace ALROREN.Common
                 }
                 catch (Exception e)
                 {
-                    contextend.SetValue("异常", e.ToString());
-                    LogService.Error(contextend.ToString());
+                    logcontext.SetValue("异常", e.ToString());
+                    LogService.Error(logcontext.ToString());
                     if (ErrorMsg != null)
                     {
                         if (e.Message.IndexOf("401") != -1)
@@ -74,7 +73,7 @@ namespace ALROREN.Common
                         }
                         else
                         {
-                            ErrorMsg("错误信息：" + e.Message + "\n\rLogId：" + contextend.Id, contextId);
+                            ErrorMsg("错误信息：" + e.Message + "\n\rLogId：" + logcontext.Id, contextId);
                         }
                     }
                 }
@@ -88,23 +87,22 @@ namespace ALROREN.Common
 
         public void UpFile(string url, string[] files, Dictionary<string, string> data, string userAgent, string contextId = "")
         {
-            using (ContextRuntime contextend = new ContextRuntime())
+            using (ContextRuntime logcontext = new ContextRuntime())
             {
                 try
                 {
                     if (!String.IsNullOrEmpty(contextId))
                     {
-                        contextend.Id = contextId;
+                        logcontext.Id = contextId;
                     }
-                    contextend.SetValue("开始", "UpFile" + contextend.Id);
-                    contextend.SetValue("UpUrl", url);
-                    string str = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-                    Byte[] byteBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + str + "\r\n");
-                    Byte[] byteEndBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + str + "--\r\n");
-                    HttpWebRequest request;
-                    request = (HttpWebRequest)WebRequest.Create(url);
+                    logcontext.SetValue("开始", "UpFile" + logcontext.Id);
+                    logcontext.SetValue("UpUrl", url);
+                    string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
+                    Byte[] byteBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
+                    Byte[] byteEndBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
 
-                    request.ContentType = "multipart/form-data; boundary=" + str;
+                    request.ContentType = "multipart/form-data; boundary=" + boundary;
                     request.Method = "POST";
                     request.KeepAlive = false;
                     request.UserAgent = userAgent;
@@ -124,30 +122,30 @@ namespace ALROREN.Common
                             }
                         }
 
-                        string format2 = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
-                        Byte[] array = new Byte[4096];
-                        int num = 0;
-                        long num2 = 0L;
-                        long num3 = 0L;
+                        string fileFormat = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
+                        Byte[] buffer = new Byte[4096];
+                        int read = 0;
+                        long uploaded = 0L;
+                        long total = 0L;
                         foreach (string file in files)
                         {
-                            num3 += new FileInfo(file).Length;
+                            total += new FileInfo(file).Length;
                         }
                         for (int i = 0; i < files.Length; i++)
                         {
                             stream.Write(byteBoundary, 0, byteBoundary.Length);
-                            string s2 = string.Format(format2, "file" + i, Path.GetFileName(files[i]));
-                            Byte[] bytes2 = System.Text.Encoding.UTF8.GetBytes(s2);
-                            stream.Write(bytes2, 0, bytes2.Length);
+                            string header = string.Format(fileFormat, "file" + i, Path.GetFileName(files[i]));
+                            Byte[] headerBytes = System.Text.Encoding.UTF8.GetBytes(header);
+                            stream.Write(headerBytes, 0, headerBytes.Length);
                             using (FileStream fileStream = new FileStream(files[i], FileMode.Open, FileAccess.Read))
                             {
-                                while ((num = fileStream.Read(array, 0, array.Length)) != 0)
+                                while ((read = fileStream.Read(buffer, 0, buffer.Length)) != 0)
                                 {
-                                    num2 += num;//实际已经上传的数据
-                                    stream.Write(array, 0, num);
+                                    uploaded += read;//实际已经上传的数据
+                                    stream.Write(buffer, 0, read);
                                     if (UpLoadProgressChanged != null)
                                     {
-                                        UpLoadProgressChanged(num2, num3, contextId);
+                                        UpLoadProgressChanged(uploaded, total, contextId);
                                     }
                                 }
                             }
@@ -169,8 +167,8 @@ namespace ALROREN.Common
                 }
                 catch (Exception e)
                 {
-                    contextend.SetValue("异常", e.ToString());
-                    LogService.Error(contextend.ToString());
+                    logcontext.SetValue("异常", e.ToString());
+                    LogService.Error(logcontext.ToString());
                     if (ErrorMsg != null)
                     {
                         if (e.Message.IndexOf("401") != -1)
@@ -179,7 +177,7 @@ namespace ALROREN.Common
                         }
                         else
                         {
-                            ErrorMsg("错误信息：" + e.Message + "\n\rLogId：" + contextend.Id, contextId);
+                            ErrorMsg("错误信息：" + e.Message + "\n\rLogId：" + logcontext.Id, contextId);
                         }
                     }
                 }
@@ -207,11 +205,11 @@ namespace ALROREN.Common
         }
         public static string HttpPost(string url, Dictionary<string, string> data, string userAgent = "")
         {
-            string str = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-            Byte[] byteBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + str + "\r\n");
-            Byte[] byteEndBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + str + "--\r\n");
+            string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
+            Byte[] byteBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
+            Byte[] byteEndBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.ContentType = "multipart/form-data; boundary=" + str;
+            request.ContentType = "multipart/form-data; boundary=" + boundary;
             request.Method = "POST";
             request.KeepAlive = false;
             request.UserAgent = userAgent;
@@ -301,11 +299,11 @@ namespace ALROREN.Common
                     HttpRequestBefore(contextId);
                 }
                 //自定义编码UTF-8
-                string str = "---------------------------" + DateTime.Now.Ticks.ToString("x");
-                Byte[] byteBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + str + "\r\n");
-                Byte[] byteEndBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + str + "--\r\n");
+                string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
+                Byte[] byteBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
+                Byte[] byteEndBoundary = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-                request.ContentType = "multipart/form-data; boundary=" + str;
+                request.ContentType = "multipart/form-data; boundary=" + boundary;
                 request.Method = "POST";
                 request.KeepAlive = false;
                 request.UserAgent = userAgent;
