@@ -84,8 +84,7 @@ namespace ALROREN.Common
         {
             var keyvals = "U={0}&F={1}&S={2}&P={3}&Q={4}&K={5}";
             var argorgstr = string.Format(keyvals, Common.ToUrlSafeBase64String(Url), Common.ToUrlSafeBase64String(FileName), Common.ToUrlSafeBase64String(Up??""), Common.ToUrlSafeBase64String(Params ?? ""), Common.ToUrlSafeBase64String(QNTokenUrl ?? ""), Common.ToUrlSafeBase64String(QNKey ?? ""));
-            var argparam64 = Common.ToUrlSafeBase64String(argorgstr);
-            return argparam64;
+            return Common.ToUrlSafeBase64String(argorgstr);
         }
     }
 }

@@ -37,7 +37,6 @@ namespace ALROREN.Common
                     // This is Unix seconds taken 30 minutes ahead of the current time. The same t
                     // string is both sent and signed, so the two must stay identical.
                     var t = ((int)(DateTime.UtcNow.AddMinutes(30) - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
-                    var url = apiurl;
                     var dict = new Dictionary<string, string>();
                     dict.Add("appid", AppId);
                     dict.Add("flag", flag);
@@ -46,7 +45,7 @@ namespace ALROREN.Common
                     // The signature covers flag, data, appid and t concatenated in exactly that
                     // order, so the receiver must rebuild the same string.
                     dict.Add("token", CreateToken(flag + log + AppId + t, Privatekey, "sha1"));
-                    HttpHelper.HttpPost(url, dict, "");
+                    HttpHelper.HttpPost(apiurl, dict, "");
                     #endregion
                 }
                 catch

@@ -96,8 +96,7 @@ namespace ALROREN.Common
             }
             // Uploads in 4096K chunks, the same 4 MiB size QETag uses per block.
             ResumableUploader up = new ResumableUploader(false, ChunkUnit.U4096K); //设置块大小
-            UploadProgressHandler progressObj = new UploadProgressHandler(SXCAOnUploadProgressChanged);
-            var result = up.UploadFile(filePath, key, token, LogPath, 3, progressObj);
+            var result = up.UploadFile(filePath, key, token, LogPath, 3, SXCAOnUploadProgressChanged);
             // Only HTTP 200 counts as success. The body text is returned for every code, so
             // callers must check _isOk before parsing it.
             _isOk = result.Code == 200;
@@ -114,7 +113,7 @@ namespace ALROREN.Common
         {
             if (UpLoadProgressChanged != null)
             {
-                UpLoadProgressChanged((int)(uploadedBytes * 100 / totalBytes), 100, "正在上传签章文件");
+                UpLoadProgressChanged(uploadedBytes * 100 / totalBytes, 100, "正在上传签章文件");
             }
         }
 
@@ -179,7 +178,7 @@ namespace ALROREN.Common
                         if (_isOk)
                         {
                             json = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(result);
-                            accept = Convert.ToBoolean((json["accept"] ?? "true"));
+                            accept = Convert.ToBoolean(json["accept"] ?? "true");
                             if (json["url"] == null || string.IsNullOrEmpty(json["url"].ToString()))//如果url为空，则不通过
                             {
                                 _isOk = false;
@@ -312,7 +311,7 @@ namespace ALROREN.Common
                         if (_isOk)
                         {
                             json = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(result);
-                            accept = Convert.ToBoolean((json["accept"] ?? "true"));
+                            accept = Convert.ToBoolean(json["accept"] ?? "true");
                             if (json["url"] == null || string.IsNullOrEmpty(json["url"].ToString()))//如果url为空，则不通过
                             {
                                 _isOk = false;
